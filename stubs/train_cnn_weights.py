@@ -16,7 +16,8 @@ HIDDEN = 16
 def person(supine):
     """A body along the rows: supine is broad with two legs apart, side is narrow with legs together."""
     img = np.zeros((32, 16))
-    cx, top, s, w = 7.5 + rng.uniform(-2.5, 2.5), rng.uniform(-1, 3), rng.uniform(0.8, 1.1), rng.uniform(0.8, 1.2)
+    s, w = rng.uniform(0.65, 1.1), rng.uniform(0.8, 1.2)
+    cx, top = rng.uniform(4.5, 10.5) if supine else rng.uniform(2, 13.5), rng.uniform(-1, max(3, 31 - 30 * s))
 
     def blob(cy, dx, ry, rx, amp):
         d = ((YY - top - cy * s) / (ry * s)) ** 2 + ((XX - cx - dx) / rx) ** 2

@@ -49,7 +49,8 @@ public class RuleTests
 		Assert.Equal(SleepPosture.Supine, SleepPostureClassifier.ClassifySide(side, PressureSide.Left));
 		Assert.Equal(SleepPosture.Side, SleepPostureClassifier.ClassifySide(side, PressureSide.Right));
 		Assert.Equal(SleepPosture.Side, SleepPostureClassifier.ClassifySide(side, PressureSide.Left));
-		Assert.Equal(SleepPosture.Side, SleepPostureClassifier.ClassifySide(new byte[512], PressureSide.Left));
+		// A tie in the window keeps the shown posture.
+		Assert.Equal(SleepPosture.Side, SleepPostureClassifier.ClassifySide(supine, PressureSide.Left));
 		SleepPostureClassifier.ResetAll();
 		Assert.Equal(SleepPosture.None, SleepPostureClassifier.ClassifySide(new byte[512], PressureSide.Left));
 	}
