@@ -172,7 +172,6 @@ def main():
         acc = (int_forward(q, tx).argmax(1) == ty).mean()
         print(f"epoch {epoch}: loss {loss:.3f}, int8 test accuracy {acc:.3f}")
     write(q)
-    return q
 
 
 def write(q):
