@@ -939,9 +939,9 @@ public class Form1 : Form
 
 	/// <summary>
 	/// Saves only one 16-column half of the latest frame, copied under the frame lock. The file
-	/// name holds only the pose prefix (U or S) and the time to the second. A second save of the
-	/// same pose within one second overwrites the first, and the side must be chosen again when
-	/// reading it back.
+	/// name holds the pose prefix (U or S), the time to the second and the side (L or R), so
+	/// both sides saved within one second keep their own files. The side must still be chosen
+	/// again when reading it back.
 	/// </summary>
 	private void SaveSideCapture(PressureSide side, SleepPose pose)
 	{
@@ -959,12 +959,20 @@ public class Form1 : Form
 		var sideData = ExtractSide(data, side);
 
 		var directory = Path.Combine(AppContext.BaseDirectory, "captures");
-		Directory.CreateDirectory(directory);
 		var posePrefix = pose == SleepPose.Up ? "U" : "S";
-		var fileName = $"{posePrefix}_{DateTime.Now:MMddHHmmss}.txt";
-		// Written as 512 two-digit uppercase hex values separated by single spaces, 1535
-		// characters in all, which ParseHexFile reads back.
-		File.WriteAllText(Path.Combine(directory, fileName), ToSpacedHex(sideData));
+		var fileName = $"{posePrefix}_{DateTime.Now:MMddHHmmss}_{(side == PressureSide.Left ? "L" : "R")}.txt";
+		try
+		{
+			Directory.CreateDirectory(directory);
+			// Written as 512 two-digit uppercase hex values separated by single spaces, 1535
+			// characters in all, which ParseHexFile reads back.
+			File.WriteAllText(Path.Combine(directory, fileName), ToSpacedHex(sideData));
+		}
+		catch (Exception ex)
+		{
+			SetStatus($"保存失败: {ex.Message}", true);
+			return;
+		}
 		SetStatus($"已保存 {side.GetDisplayName()} {pose.GetDisplayName()}: {fileName}", false);
 	}
 

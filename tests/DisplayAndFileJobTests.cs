@@ -105,6 +105,20 @@ public class DisplayAndFileJobTests : IDisposable
 			Array.Copy(right, y * 16, expected, y * 32, 16);
 		}
 		Assert.Equal(expected.Select(v => v / 255.0), Map(form).ComputeLevels());
+
+		// A folder the program cannot write to gives a status line, not an unhandled exception.
+		Directory.Move(captures, captures + ".kept");
+		File.WriteAllText(captures, "");
+		try
+		{
+			Click(form, "左仰睡");
+			Assert.StartsWith("保存失败: ", Status(form));
+		}
+		finally
+		{
+			File.Delete(captures);
+			Directory.Move(captures + ".kept", captures);
+		}
 	});
 
 	[Theory]
