@@ -67,7 +67,7 @@ public class RawAdcForm : Form
 			{
 				return;
 			}
-			var scaled = frame.Readings.Select(reading => (byte)(reading * 255 / 4095)).ToArray();
+			var scaled = frame.Readings.Select(reading => (byte)(reading * 255 / RawAdcProtocol.MaxReading)).ToArray();
 			_readingMap.SetData(scaled);
 			_valueMap.SetData(frame.Values);
 			_readingLabel.Text = $"12位 ADC: 最大 {frame.Readings.Max()}  受压点 {SleepPostureClassifier.ActiveArea(scaled)}";

@@ -19,7 +19,7 @@ public static class RawAdcProtocol
 {
 	public const byte RequestCommand = 0x71;
 	private const int PointCount = 1024;
-	private const int MaxReading = 4095;
+	public const int MaxReading = 4095;
 	private const int ReplyLength = 2 + PointCount * 3;
 
 	public static RawAdcFrame Query(
